@@ -19,3 +19,13 @@ internal static class Programa
         Application.Run(new Janela(Config.Ler(), args.Contains("--bandeja")));
     }
 }
+
+// No net48 ninguém gera esta classe: estilos visuais ligados, texto do jeito novo.
+internal static class ApplicationConfiguration
+{
+    public static void Initialize()
+    {
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+    }
+}

@@ -130,3 +130,43 @@ public static class Versao
 {
     public const string Atual = "1.1.0";
 }
+
+// Impressora instalada no Windows: os bytes vão crus (RAW) para a fila, pelo spooler.
+public static class ImpressoraWindows
+{
+    public static List<string> Instaladas() =>
+        System.Drawing.Printing.PrinterSettings.InstalledPrinters.Cast<string>().ToList();
+
+    public static void Imprimir(string fila, byte[] dados, string documento)
+    {
+        Passo(OpenPrinter(fila, out var h, IntPtr.Zero));
+        try
+        {
+            Passo(StartDocPrinter(h, 1, new DocInfo1 { Nome = documento, Tipo = "RAW" }));
+            try
+            {
+                Passo(StartPagePrinter(h));
+                Passo(WritePrinter(h, dados, dados.Length, out _));
+                Passo(EndPagePrinter(h));
+            }
+            catch { EndDocPrinter(h); throw; }
+            Passo(EndDocPrinter(h));
+        }
+        finally { ClosePrinter(h); }
+    }
+
+    // passo que falha vira exceção com o motivo que o Windows dá
+    static void Passo(bool ok) { if (!ok) throw new System.ComponentModel.Win32Exception(); }
+
+    const string Spooler = "winspool.drv";
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Auto)]
+    sealed class DocInfo1 { public string? Nome; public string? Arquivo; public string? Tipo; }
+
+    [DllImport(Spooler, CharSet = CharSet.Auto, SetLastError = true)] static extern bool OpenPrinter(string nome, out IntPtr h, IntPtr padrao);
+    [DllImport(Spooler, CharSet = CharSet.Auto, SetLastError = true)] static extern bool StartDocPrinter(IntPtr h, int nivel, DocInfo1 doc);
+    [DllImport(Spooler, SetLastError = true)] static extern bool StartPagePrinter(IntPtr h);
+    [DllImport(Spooler, SetLastError = true)] static extern bool WritePrinter(IntPtr h, byte[] dados, int tamanho, out int escritos);
+    [DllImport(Spooler, SetLastError = true)] static extern bool EndPagePrinter(IntPtr h);
+    [DllImport(Spooler, SetLastError = true)] static extern bool EndDocPrinter(IntPtr h);
+    [DllImport(Spooler, SetLastError = true)] static extern bool ClosePrinter(IntPtr h);
+}
