@@ -7,7 +7,7 @@ pacotes="mono-devel libmono-system-windows-forms4.0-cil libgdiplus xvfb xauth cu
 dpkg -s $pacotes >/dev/null 2>&1 ||
   { apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $pacotes >/dev/null; }
 [ libwinspool.drv.so -nt winspool.c ] || gcc -shared -fPIC -o libwinspool.drv.so winspool.c
-pgrep -x cupsd >/dev/null || cupsd
+lpstat -r | grep -q "is running" || cupsd
 for i in $(seq 50); do lpstat -r | grep -q "is running" && break; sleep 0.2; done
 lpstat -p Cozinha >/dev/null 2>&1 || lpadmin -p Cozinha -E -v socket://127.0.0.1:9101
 lpstat -p Bar >/dev/null 2>&1 || lpadmin -p Bar -E -v socket://127.0.0.1:9102
