@@ -67,7 +67,7 @@ public sealed class Config
 }
 
 // A trilha do que a impressão andou fazendo, para a gente conferir quando um
-// cupom não sai. Fica em %AppData%\JMPrinter\registro.txt.
+// cupom não sai. Fica em %AppData%\TelroTia\registro.txt.
 public static class Registro
 {
     static readonly object trava = new();
