@@ -1,5 +1,3 @@
-using System.Runtime.Versioning;
-
 namespace SydaTia;
 
 internal static class Programa
