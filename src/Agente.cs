@@ -117,7 +117,7 @@ public sealed class Servidor
     public async Task<JsonNode?> Chamar(string rota, object entrada)
     {
         using var req = new HttpRequestMessage(HttpMethod.Post, url + "/api/trpc/" + rota);
-        req.Content = new StringContent(JsonSerializer.Serialize(new { json = entrada }), System.Text.Encoding.UTF8, "application/json");
+        req.Content = new StringContent(JsonSerializer.Serialize(new { json = entrada }), Encoding.UTF8, "application/json");
         // o agente declara como origem o próprio endereço da loja
         req.Headers.TryAddWithoutValidation("Origin", url);
         if (!string.IsNullOrEmpty(Codigo)) req.Headers.TryAddWithoutValidation("x-agente-codigo", Codigo);

@@ -21,7 +21,7 @@ public sealed class Agente
     {
         Parar();
         if (!Pareado) { Situacao = "Entre com a loja para começar"; Mudou?.Invoke(); return; }
-        srv = new Servidor(cfg.Url!, cfg.Codigo);
+        srv = new Servidor(cfg.Url, cfg.Codigo);
         cts = new CancellationTokenSource();
         _ = Task.Run(() => Ciclo(cts.Token));
     }
