@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net.Sockets;
 using System.Text;
 
@@ -39,8 +40,7 @@ public static class CupomTeste
     // tira os acentos, porque o cupom vai em ASCII
     internal static string SemAcentos(string s)
     {
-        var sa = s.Normalize(NormalizationForm.FormD);
-        var keep = sa.Where(c => System.Globalization.CharUnicodeInfo.GetUnicodeCategory(c) != System.Globalization.UnicodeCategory.NonSpacingMark);
-        return new string(keep.ToArray());
+        return new string(s.Normalize(NormalizationForm.FormD)
+            .Where(c => CharUnicodeInfo.GetUnicodeCategory(c) != UnicodeCategory.NonSpacingMark).ToArray());
     }
 }
