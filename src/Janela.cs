@@ -109,7 +109,7 @@ public sealed class Janela : Form
     {
         try
         {
-            await agente.GravarLocais(linhas.Select(x => (object)new
+            await agente.GravarLocais(linhas.Select(x => new
                 { posto = x.local.Posto, impressora = x.impressora.SelectedItem as string, vias = (int)x.vias.Value }).ToList());
         }
         catch (Exception ex) { MessageBox.Show(ex.Message, "TelroTia"); }
